@@ -58,9 +58,8 @@ namespace DRAVEVIO.Robotics.Tps.Views
         {
             try
             {
-                // Only the brush is released here; the base class Dispose is not called from this
-                // override.
                 _brush.Dispose();
+                base.Dispose(dispose);
             }
             catch (Exception e)
             {

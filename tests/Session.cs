@@ -135,6 +135,16 @@ namespace Tests
             Click(dialog.Controls.OfType<Button>().Single(b => b.DialogResult == result));
         }
 
+        /// <summary>Picks an entry of the folder browser that `...` opens, then OK.</summary>
+        public void ChooseFolder(string entry)
+        {
+            Click(Named("BacResFileBrwBtn"));
+            GTPUFolderBrowserDialog browser = Dialog<GTPUFolderBrowserDialog>();
+            ListBox list = browser.Controls.OfType<ListBox>().Single();
+            list.SelectedItem = entry;
+            Press(browser, DialogResult.OK);
+        }
+
         public void Answer(string key, DialogResult result)
         {
             Press(Box(key), result);
