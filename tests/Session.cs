@@ -125,6 +125,7 @@ namespace Tests
             GTPUMessageBox box = Dialog<GTPUMessageBox>();
             if (key != null)
             {
+                Assert.NotEmpty(Strings.GetString(key));
                 Assert.Contains(Strings.GetString(key), box.Text);
             }
             return box;

@@ -15,11 +15,12 @@ namespace DRAVEVIO.Robotics.TpsResServer
         static readonly Dictionary<string, Image> _images = new Dictionary<string, Image>();
         static readonly HashSet<string> _tablesRead = new HashSet<string>();
 
+        /// <summary>Where the loaded assemblies were loaded from (not their shadow copies).</summary>
         static IEnumerable<string> AssemblyFiles
         {
             get
             {
-                return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location.Length > 0).Select(a => a.Location);
+                return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.CodeBase.StartsWith("file:")).Select(a => new Uri(a.CodeBase).LocalPath);
             }
         }
 
