@@ -19,5 +19,37 @@ namespace Tests
                 Assert.Null(s.View.Menu);
             }
         }
+
+        [Fact]
+        public void ControllerInRestoreStateOpensOnRestorePage()
+        {
+            using (Session s = new Session(c => c.SetAttributeValue("state", "Restore")))
+            {
+                Assert.Equal("Restore", s.Mode);
+                Assert.True(s.Shows(s.Field<System.Windows.Forms.TextBox>("_pathTextBox")));
+                Assert.False(s.View.CancelItem.Enabled);
+                Assert.Null(s.Named("BacResBacBtn"));
+            }
+        }
+
+        [Fact]
+        public void ViewLevelWithoutRightsShowsNoButtons()
+        {
+            using (Session s = new Session(c => c.Elements("Grant").Remove(), p => p.Element("UASViewLevel").SetAttributeValue("level", "View")))
+            {
+                Assert.Equal("Welcome", s.Mode);
+                Assert.Empty(s.View.MainPanel.Controls.OfType<TpsCtrlPicButtonEx>());
+            }
+        }
+
+        [Fact]
+        public void ClosingHostWindowUninstallsAndDisposesView()
+        {
+            Session s = new Session();
+            s.Host.Close();
+            Assert.True(s.View.IsDisposed);
+            Assert.Null(s.Field<object>("_dclController"));
+            s.Dispose();
+        }
     }
 }
