@@ -2338,13 +2338,13 @@ namespace DRAVEVIO.Robotics.Tps.Views
 
                 // True is returned only when BACKINFO, BACKINFO/backinfo.txt and system.xml are
                 // all found. After a handled exception it also returns true.
-                if ( !_dclFileSystem.DirectoryExists( String.Format("{0}BACKINFO", backupPath) ) )
+                if ( !_dclFileSystem.DirectoryExists( String.Format("{0}BACKINFO", path) ) )
                     return false;
 
-                if ( !_dclFileSystem.FileExists( String.Format("{0}BACKINFO/backinfo.txt", backupPath) ) )
+                if ( !_dclFileSystem.FileExists( String.Format("{0}BACKINFO/backinfo.txt", path) ) )
                     return false;
 
-                if ( !_dclFileSystem.FileExists( String.Format("{0}system.xml", backupPath) ) )
+                if ( !_dclFileSystem.FileExists( String.Format("{0}system.xml", path) ) )
                     return false;
 
             }
