@@ -32,6 +32,10 @@ namespace DRAVEVIO.Robotics.Dcl
                 {
                     if (_current == null || _current.Folder != folder)
                     {
+                        if (_current != null && _current._poll != null)
+                        {
+                            _current._poll.Dispose();
+                        }
                         _current = new VirtualController(folder);
                     }
                     return _current;
