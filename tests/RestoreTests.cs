@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using DRAVEVIO.Robotics.Dcl;
 using DRAVEVIO.Robotics.GTPU.Windows.Forms;
 using Xunit;
+using CheckBox = DRAVEVIO.Robotics.Tps.Windows.Forms.CheckBox;
 
 namespace Tests
 {
@@ -29,6 +30,17 @@ namespace Tests
             s.Click(s.Named("BacResResBtn"));
             Assert.Equal(s.Backup, s.Field<TextBox>("_pathTextBox").Text);
             s.ChooseFolder(folder);
+        }
+
+        /// <summary>Advanced… on the Restore page, then a click on the controller-settings checkbox it shows.</summary>
+        static CheckBox TickControllerSettings(Session s)
+        {
+            s.View.Menu.MenuItems.Single().PerformClick();
+            s.Pump();
+            CheckBox include = s.Field<CheckBox>("_cbIncludeCS");
+            Assert.True(s.Shows(include));
+            s.Click(include);
+            return include;
         }
 
         static void AwaitRestart(Session s)
@@ -121,11 +133,7 @@ namespace Tests
             {
                 MakeBackup(s);
                 OpenRestorePage(s);
-                s.View.Menu.MenuItems.Single().PerformClick();
-                s.Pump();
-                DRAVEVIO.Robotics.Tps.Windows.Forms.CheckBox include = s.Field<DRAVEVIO.Robotics.Tps.Windows.Forms.CheckBox>("_cbIncludeCS");
-                Assert.True(s.Shows(include));
-                s.Click(include);
+                CheckBox include = TickControllerSettings(s);
                 s.View.ActionItem.PerformClick();
                 Assert.Equal(Session.Strings.GetString("VIEWBR_TXT_EXTENDED_RESTORE_RHWARNING"), s.View.ActionItem.Text);
                 s.View.ActionItem.PerformClick();
@@ -143,9 +151,7 @@ namespace Tests
             using (Session s = new Session())
             {
                 OpenRestorePage(s, "..");
-                s.View.Menu.MenuItems.Single().PerformClick();
-                DRAVEVIO.Robotics.Tps.Windows.Forms.CheckBox include = s.Field<DRAVEVIO.Robotics.Tps.Windows.Forms.CheckBox>("_cbIncludeCS");
-                s.Click(include);
+                CheckBox include = TickControllerSettings(s);
                 s.View.CancelItem.PerformClick();
                 Assert.False(include.Checked);
                 Assert.Equal(Session.Strings.GetString("VIEWBR_TXT_CMDRES"), s.View.ActionItem.Text);
@@ -160,9 +166,7 @@ namespace Tests
             {
                 Directory.CreateDirectory(Path.Combine(s.Backup, "Saved"));
                 OpenRestorePage(s);
-                s.View.Menu.MenuItems.Single().PerformClick();
-                DRAVEVIO.Robotics.Tps.Windows.Forms.CheckBox include = s.Field<DRAVEVIO.Robotics.Tps.Windows.Forms.CheckBox>("_cbIncludeCS");
-                s.Click(include);
+                CheckBox include = TickControllerSettings(s);
                 s.View.ActionItem.PerformClick();
                 s.View.CancelItem.PerformClick();
                 Assert.Equal("Welcome", s.Mode);
