@@ -672,9 +672,9 @@ namespace DRAVEVIO.Robotics.Tps.Views
                     {
                         _dclFileSystem.CurrentDirectory = _pathTextBox.Text;
                         string strTmpPath = _dclFileSystem.CurrentDirectory;
-                        if (System.Environment.OSVersion.Platform == PlatformID.WinCE)
+                        if (System.Environment.OSVersion.Platform == PlatformID.WinCE || strTmpPath.StartsWith("/USB"))
                         {
-                            // On WinCE a path such as "/USB1/dir" splits on "/" to "", "USB1",
+                            // On WinCE, and for USB paths, a path such as "/USB1/dir" splits on "/" to "", "USB1",
                             // "dir". strVar becomes "/USB1" and tmpPath[1] becomes "/USB1/", which
                             // are compared with the device names.
                             tmpPath = Regex.Split(strTmpPath, "/");
@@ -684,8 +684,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         else
                         {
                             // On other platforms the path is split on ":", and the piece after the
-                            // first colon gets a colon appended for comparison. A path with no
-                            // colon leaves only one element, and indexing [1] then throws.
+                            // first colon gets a colon appended for comparison.
                             tmpPath = Regex.Split(strTmpPath, ":");
                             tmpPath[1] = string.Format("{0}:", tmpPath[1]);
                         }

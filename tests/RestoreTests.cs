@@ -71,6 +71,23 @@ namespace Tests
         }
 
         [Fact]
+        public void RestoresBackupFromUsbMemory()
+        {
+            using (Session s = new Session())
+            {
+                MakeBackup(s);
+                Directory.Move(Path.Combine(s.Backup, "Saved"), Path.Combine(s.Folder, "USB", "USB1", "Saved"));
+                s.Click(s.Named("BacResResBtn"));
+                s.ChooseFolder("/USB1", "Saved");
+                Assert.Equal("/USB1/Saved/", s.Field<TextBox>("_pathTextBox").Text);
+                s.View.ActionItem.PerformClick();
+                s.Answer("VIEWBR_TXT_RWARNING", DialogResult.Yes);
+                Assert.Equal("library", File.ReadAllText(Path.Combine(s.Folder, "TEMP", "Lib.dll")));
+                AwaitRestart(s);
+            }
+        }
+
+        [Fact]
         public void NoIsBackOnRestorePageWithNothingRestored()
         {
             using (Session s = new Session())

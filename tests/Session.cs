@@ -136,13 +136,16 @@ namespace Tests
             Click(dialog.Controls.OfType<Button>().Single(b => b.DialogResult == result));
         }
 
-        /// <summary>Picks an entry of the folder browser that `...` opens, then OK.</summary>
-        public void ChooseFolder(string entry)
+        /// <summary>Picks entries, one after another, in the folder browser that `...` opens, then OK.</summary>
+        public void ChooseFolder(params string[] entries)
         {
             Click(Named("BacResFileBrwBtn"));
             GTPUFolderBrowserDialog browser = Dialog<GTPUFolderBrowserDialog>();
             ListBox list = browser.Controls.OfType<ListBox>().Single();
-            list.SelectedItem = entry;
+            foreach (string entry in entries)
+            {
+                list.SelectedItem = entry;
+            }
             Press(browser, DialogResult.OK);
         }
 
