@@ -1,6 +1,8 @@
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using DRAVEVIO.Robotics.Tps.Controls;
+using DRAVEVIO.Robotics.Tps.Windows;
 using Xunit;
 
 namespace Tests
@@ -17,6 +19,14 @@ namespace Tests
                 Assert.Equal(2, s.View.MainPanel.Controls.OfType<TpsLabel>().Count());
                 Assert.Equal(Session.Strings.GetString("VIEWBR_TXT_TITLE"), s.View.Text);
                 Assert.Null(s.View.Menu);
+                CommandBar bar = s.View.Controls.OfType<CommandBar>().Single();
+                Assert.Empty(bar.Controls);
+                s.Click(s.Named("BacResBacBtn"));
+                Assert.Equal(new[] { Session.Strings.GetString("VIEWBR_TXT_CMDBACKUP"), "Cancel" }, bar.Controls.Cast<Control>().Select(b => b.Text));
+                s.View.CancelItem.PerformClick();
+                s.Pump();
+                Assert.Equal("Welcome", s.Mode);
+                Assert.Empty(bar.Controls);
             }
         }
 

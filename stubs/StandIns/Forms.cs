@@ -203,7 +203,7 @@ namespace DRAVEVIO.Robotics.Tps.Windows
 {
     using DRAVEVIO.Robotics.Tps.Windows.Forms;
 
-    /// <summary>The master dialog's command bar: a button for each item with a text.</summary>
+    /// <summary>The master dialog's command bar: with a Menu, a button for each item with a text; without one, none.</summary>
     public class CommandBar : Panel
     {
         readonly MenuItem _action = new MenuItem();
@@ -278,9 +278,9 @@ namespace DRAVEVIO.Robotics.Tps.Windows
             if (_menu != null)
             {
                 items.AddRange(_menu.MenuItems);
+                items.Add(_action);
+                items.Add(_cancel);
             }
-            items.Add(_action);
-            items.Add(_cancel);
             int x = 4;
             foreach (MenuItem item in items)
             {
