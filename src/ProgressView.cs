@@ -95,10 +95,10 @@ namespace DRAVEVIO.Robotics.Tps.Views
                     // the constructor.
                     Text = _tpsRM.GetString("VIEWBR_TXT_BTITLE");
                     // Measuring the text lets it be drawn centred: a 200 pixel wide string on a
-                    // 640 pixel wide dialog starts at x = (640 - 200) / 2 = 220. The centring uses
-                    // the dialog's Width and Height while drawing on MainPanel.
+                    // 640 pixel wide panel starts at x = (640 - 200) / 2 = 220. The centring uses
+                    // the size of MainPanel, on which it draws.
                     SizeF strlenBackup = _pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_BPROGRESS"), TpsFont.Font14b);
-                    _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_BPROGRESS"), TpsFont.Font14b, _brush, (Width - strlenBackup.Width) / 2, (Height - strlenBackup.Height) / 2);
+                    _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_BPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenBackup.Width) / 2, (MainPanel.Height - strlenBackup.Height) / 2);
                 }
                 else
                 {
@@ -108,12 +108,12 @@ namespace DRAVEVIO.Robotics.Tps.Views
                     if (_guiMode == ModeManager.GuiModes.PrepareRestoreFromUSB)
                     {
                         SizeF strlenRestore = _pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_CPROGRESS"), TpsFont.Font14b);
-                        _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_CPROGRESS"), TpsFont.Font14b, _brush, (Width - strlenRestore.Width) / 2, (Height - strlenRestore.Height) / 2);
+                        _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_CPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenRestore.Width) / 2, (MainPanel.Height - strlenRestore.Height) / 2);
                     }
                     else
                     {
                         SizeF strlenRestore = _pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_RPROGRESS"), TpsFont.Font14b);
-                        _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_RPROGRESS"), TpsFont.Font14b, _brush, (Width - strlenRestore.Width) / 2, (Height - strlenRestore.Height) / 2);
+                        _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_RPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenRestore.Width) / 2, (MainPanel.Height - strlenRestore.Height) / 2);
                     }
                 }
             }

@@ -695,7 +695,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         {
                             // The path counts as removable only if it matches a REMOVABLE, USB or
                             // PCMCIA device. The loop stops at the first match.
-                            if (info.Name == tmpPath[1] || info.Name.StartsWith(strVar))
+                            if (info.Name == tmpPath[1] || (strVar.Length > 0 && info.Name.StartsWith(strVar)))
                             {
                                 if (info.Type == StorageDeviceType.REMOVABLE ||
                                     info.Type == StorageDeviceType.USB ||
@@ -1207,6 +1207,13 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         }
                         _restore_include_controller_setting_filter = RestoreIncludeControllerSettings.None;
 				}
+                // Mastership still held after a failed Restore call is released here
+                if (_masterTakenByRestore)
+                {
+                    _dclController.ReleaseMaster(MastershipResource.Pc);
+                    _dclController.ReleaseMaster(MastershipResource.Rapid);
+                    _masterTakenByRestore = false;
+                }
 				Cursor.Current = Cursors.Default;
 			}
 		}
@@ -2928,6 +2935,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
 					_createdAtTB.ScrollBars = ScrollBars.None;
 				else
 					_createdAtTB.ScrollBars = ScrollBars.Vertical;
+				g.Dispose();
 			}
 			catch(Exception ex)
 			{

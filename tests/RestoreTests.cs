@@ -123,6 +123,14 @@ namespace Tests
                 OpenRestorePage(s);
                 s.View.ActionItem.PerformClick();
                 s.Answer("VIEWBR_TXT_RWARNING", DialogResult.Yes);
+                s.Answer("VIEWBR_TXT_RESTORESYSTEMIDMISMATCH", DialogResult.No);
+                Assert.Equal("Restore", s.Mode);
+                using (Controller other = new Controller())
+                {
+                    other.RequestMaster(MastershipResource.Rapid);
+                }
+                s.View.ActionItem.PerformClick();
+                s.Answer("VIEWBR_TXT_RWARNING", DialogResult.Yes);
                 s.Answer("VIEWBR_TXT_RESTORESYSTEMIDMISMATCH", DialogResult.Yes);
                 AwaitRestart(s);
             }
