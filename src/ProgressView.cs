@@ -83,7 +83,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
         /// <summary>
         /// Draws Progress message on the panel
         /// </summary>
-        private void MainPanel_Paint(object sender, PaintEventArgs _pe)
+        private void MainPanel_Paint(object sender, PaintEventArgs pe)
         {
             try
             {
@@ -97,8 +97,8 @@ namespace DRAVEVIO.Robotics.Tps.Views
                     // Measuring the text lets it be drawn centred: a 200 pixel wide string on a
                     // 640 pixel wide panel starts at x = (640 - 200) / 2 = 220. The centring uses
                     // the size of MainPanel, on which it draws.
-                    SizeF strlenBackup = _pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_BPROGRESS"), TpsFont.Font14b);
-                    _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_BPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenBackup.Width) / 2, (MainPanel.Height - strlenBackup.Height) / 2);
+                    SizeF strlenBackup = pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_BPROGRESS"), TpsFont.Font14b);
+                    pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_BPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenBackup.Width) / 2, (MainPanel.Height - strlenBackup.Height) / 2);
                 }
                 else
                 {
@@ -107,13 +107,13 @@ namespace DRAVEVIO.Robotics.Tps.Views
                     // message.
                     if (_guiMode == ModeManager.GuiModes.PrepareRestoreFromUSB)
                     {
-                        SizeF strlenRestore = _pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_CPROGRESS"), TpsFont.Font14b);
-                        _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_CPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenRestore.Width) / 2, (MainPanel.Height - strlenRestore.Height) / 2);
+                        SizeF strlenRestore = pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_CPROGRESS"), TpsFont.Font14b);
+                        pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_CPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenRestore.Width) / 2, (MainPanel.Height - strlenRestore.Height) / 2);
                     }
                     else
                     {
-                        SizeF strlenRestore = _pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_RPROGRESS"), TpsFont.Font14b);
-                        _pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_RPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenRestore.Width) / 2, (MainPanel.Height - strlenRestore.Height) / 2);
+                        SizeF strlenRestore = pe.Graphics.MeasureString(_tpsRM.GetString("VIEWBR_TXT_RPROGRESS"), TpsFont.Font14b);
+                        pe.Graphics.DrawString(_tpsRM.GetString("VIEWBR_TXT_RPROGRESS"), TpsFont.Font14b, _brush, (MainPanel.Width - strlenRestore.Width) / 2, (MainPanel.Height - strlenRestore.Height) / 2);
                     }
                 }
             }

@@ -119,7 +119,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
         private ArrayList _rapidTasks;
         private Rapid _rapid;
         private DRAVEVIO.Robotics.Tps.Windows.Forms.MainMenu _mainMenu;
-        private List<StorageDeviceInfo> li;
+        private List<StorageDeviceInfo> _storageDevices;
         private int _ybias = 0;
 		private int _xbias = 0;
         private bool _removeableStorage = false;
@@ -146,8 +146,8 @@ namespace DRAVEVIO.Robotics.Tps.Views
 
                 _tpsFPSystemSettings = new TpsFPSystemSettings(string.Empty);
                 _fpSysSettings = new FPBackRestoreSysSettings();
-                li = _dclController.GetStorageDevices();
-                foreach (StorageDeviceInfo info in li)
+                _storageDevices = _dclController.GetStorageDevices();
+                foreach (StorageDeviceInfo info in _storageDevices)
                 {
                     StorageDeviceType v = info.Type;
                     if (v == StorageDeviceType.FIXED)
@@ -627,9 +627,9 @@ namespace DRAVEVIO.Robotics.Tps.Views
 		/// <param name="ce">The <see cref="EventArgs"/> instance containing the event data.</param>
 		protected override void ActionItem_Click(object sender, EventArgs ce)
 		{
-			string[] tmpPath;
+			string[] pathParts;
 			
-            string strVar = string.Empty;
+            string devicePrefix = string.Empty;
 	
             try
 			{
@@ -675,27 +675,27 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         if (System.Environment.OSVersion.Platform == PlatformID.WinCE || strTmpPath.StartsWith("/USB"))
                         {
                             // On WinCE, and for USB paths, a path such as "/USB1/dir" splits on "/" to "", "USB1",
-                            // "dir". strVar becomes "/USB1" and tmpPath[1] becomes "/USB1/", which
+                            // "dir". devicePrefix becomes "/USB1" and pathParts[1] becomes "/USB1/", which
                             // are compared with the device names.
-                            tmpPath = Regex.Split(strTmpPath, "/");
-                            strVar = string.Format("/{0}", tmpPath[1]);
-                            tmpPath[1] = string.Format("/{0}/", tmpPath[1]);
+                            pathParts = Regex.Split(strTmpPath, "/");
+                            devicePrefix = string.Format("/{0}", pathParts[1]);
+                            pathParts[1] = string.Format("/{0}/", pathParts[1]);
                         }
                         else
                         {
                             // On other platforms the path is split on ":", and the piece after the
                             // first colon gets a colon appended for comparison.
-                            tmpPath = Regex.Split(strTmpPath, ":");
-                            tmpPath[1] = string.Format("{0}:", tmpPath[1]);
+                            pathParts = Regex.Split(strTmpPath, ":");
+                            pathParts[1] = string.Format("{0}:", pathParts[1]);
                         }
                         _removeableStorage = false;
                         // Get the first removable storage device
-                        li = _dclController.GetStorageDevices();
-                        foreach (StorageDeviceInfo info in li)
+                        _storageDevices = _dclController.GetStorageDevices();
+                        foreach (StorageDeviceInfo info in _storageDevices)
                         {
                             // The path counts as removable only if it matches a REMOVABLE, USB or
                             // PCMCIA device. The loop stops at the first match.
-                            if (info.Name == tmpPath[1] || (strVar.Length > 0 && info.Name.StartsWith(strVar)))
+                            if (info.Name == pathParts[1] || (devicePrefix.Length > 0 && info.Name.StartsWith(devicePrefix)))
                             {
                                 if (info.Type == StorageDeviceType.REMOVABLE ||
                                     info.Type == StorageDeviceType.USB ||
@@ -869,7 +869,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
         
         private void _OnMessageBoxAnswer(object sender, MessageBoxEventArgs me)
 		{
-            bool bCursorDefault = true;
+            bool bCheckOnly = true;
             bool bRetry = true;
             string message = string.Empty;
             try
@@ -980,17 +980,17 @@ namespace DRAVEVIO.Robotics.Tps.Views
                             TEMPBACKUP = TEMPBACKUP.Substring(5, TEMPBACKUP.Length - 5);
                         }
 
-                        // The first Restore call runs with bCursorDefault true and its last
+                        // The first Restore call runs with bCheckOnly true and its last
                         // argument false. The second call below passes false and true. Both use
                         // the copy in TEMPBACKUP, not the removable path.
-                        _dclController.Restore(bCursorDefault, TEMPBACKUP,
+                        _dclController.Restore(bCheckOnly, TEMPBACKUP,
                                               _restore_include_filter,
                                                _restore_include_controller_setting_filter,
                                               _restore_ignore_filter, false);
 
-                        // Every later Restore call in this handler gets false for the cursor
+                        // Every later Restore call in this handler gets false for the check-only
                         // argument.
-                        bCursorDefault = false;
+                        bCheckOnly = false;
                         
                         _modeMgr.Mode = ModeManager.GuiModes.RestoreInProgress;
 
@@ -1001,7 +1001,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         _bRemovableBackupCopied = false;
                         try
                         {
-                            _dclController.Restore(bCursorDefault, TEMPBACKUP,
+                            _dclController.Restore(bCheckOnly, TEMPBACKUP,
                                                    _restore_include_filter,
                                                 _restore_include_controller_setting_filter,
                                                     _restore_ignore_filter, true);
@@ -1032,14 +1032,14 @@ namespace DRAVEVIO.Robotics.Tps.Views
                     }
                     else
                     {
-                        // The local path is restored twice with the same filters. Only the cursor
+                        // The local path is restored twice with the same filters. Only the check-only
                         // argument changes between the calls, from true to false.
-                        _dclController.Restore(bCursorDefault, path,
+                        _dclController.Restore(bCheckOnly, path,
                                                     _restore_include_filter,
                                                     _restore_include_controller_setting_filter,
                                                     _restore_ignore_filter, false);
 
-                        bCursorDefault = false;
+                        bCheckOnly = false;
 
                         _modeMgr.Mode = ModeManager.GuiModes.RestoreInProgress;
 
@@ -1073,7 +1073,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         }
                         try
                         {
-                            _dclController.Restore(bCursorDefault, path,
+                            _dclController.Restore(bCheckOnly, path,
                                                    _restore_include_filter,
                                                    _restore_include_controller_setting_filter,
                                                     _restore_ignore_filter, false);
@@ -2096,39 +2096,39 @@ namespace DRAVEVIO.Robotics.Tps.Views
 			{
 				char[] separators;
 				separators = new char[]{':','/'};
-				int colonPos = path.IndexOfAny(separators);
-				string list = string.Empty;
+				int separatorPos = path.IndexOfAny(separators);
+				string device = string.Empty;
 
 				// The device part is taken only when the first ':' or '/' is past index 1. Paths
 				// starting with one, or with a separator at index 0 or 1, are returned unchanged.
-				if (colonPos > 1)
+				if (separatorPos > 1)
 				{
-					list = path.Substring(0, colonPos);
+					device = path.Substring(0, separatorPos);
 				}
-				if (colonPos < 0)
+				if (separatorPos < 0)
 				{
-					list = path;
+					device = path;
 				}
-				if ((null != list) && (list.Length > 0))
+				if ((null != device) && (device.Length > 0))
 				{
 
 					//get the url of the target directory
 					string sDir = string.Empty;
-					_dclController.GetEnvVariable(list, ref sDir);
+					_dclController.GetEnvVariable(device, ref sDir);
 					if ((null != sDir) && (sDir.Length > 0))
 					{
 						// A path with no separator is treated as a whole environment variable
 						// name.
-						if (colonPos < 0)
+						if (separatorPos < 0)
 						{
 							result = sDir;
 						}
 						else
 						{
-							colonPos++;
-							if (path.Length > colonPos)
+							separatorPos++;
+							if (path.Length > separatorPos)
 							{
-								string end = path.Substring(colonPos);
+								string end = path.Substring(separatorPos);
 								// For example, "BACKUP:/dir" with BACKUP set to "x" becomes
 								// "x//dir". Collapsing "//" then gives "x/dir".
 								result = string.Format("{0}/{1}", sDir, end);
@@ -2960,8 +2960,8 @@ namespace DRAVEVIO.Robotics.Tps.Views
 					// over 448 gives 2.01, which becomes 3 lines. More than 4 lines is capped at 4
 					// and a scrollbar is shown.
 					float numberOfLines = (size.Width / _pathTextBox.Width);
-					float temp = numberOfLines - (int)numberOfLines;
-					if(temp == 0)
+					float fraction = numberOfLines - (int)numberOfLines;
+					if(fraction == 0)
 						lines = numberOfLines;
 					else
 						lines = numberOfLines + 1;
