@@ -88,7 +88,6 @@ namespace DRAVEVIO.Robotics.Tps.Views
         private DRAVEVIO.Robotics.Tps.Windows.Forms.Button _cmdFileBrowser;
 		private GTPUFolderBrowserDialog _browserDlg;
         ProgressView _prgView;
-        private PaintEventArgs _pe;
 
 		private TextBox _nameTextBox;
 		private DRAVEVIO.Robotics.Tps.Windows.Forms.Button _cmdAlphapad;
@@ -149,10 +148,9 @@ namespace DRAVEVIO.Robotics.Tps.Views
                 _storageDevices = _dclController.GetStorageDevices();
                 foreach (StorageDeviceInfo info in _storageDevices)
                 {
-                    StorageDeviceType v = info.Type;
-                    if (v == StorageDeviceType.FIXED)
+                    if (info.Type == StorageDeviceType.FIXED)
                     {
-                        disk = info.Name.ToString();
+                        disk = info.Name;
                         break;
                     }
                 }
@@ -296,10 +294,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
 		{
 			get 
 			{
-				bool b = true;
-				string data = ReadBackupSetting( UniqueNameParam );
-				b = ToBool( data );
-				return b;
+				return ToBool( ReadBackupSetting( UniqueNameParam ) );
 			}
 		}
 
@@ -310,10 +305,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
 		{
 			get 
 			{
-				bool b = false;
-				string data = ReadBackupSetting( DisableChangeParam );
-				b = ToBool( data );
-				return b;
+				return ToBool( ReadBackupSetting( DisableChangeParam ) );
 			}
 		}
 
@@ -735,12 +727,10 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         }
                         else
                         {
-                            string restoreMessage = string.Empty;
-                            string restoreTitle = string.Empty;
-                            restoreMessage = _removeableStorage ? _tpsRM.GetString("VIEWBR_TXT_RWARNING_REMOVEABLE") : _tpsRM.GetString("VIEWBR_TXT_RWARNING");
+                            string restoreMessage = _removeableStorage ? _tpsRM.GetString("VIEWBR_TXT_RWARNING_REMOVEABLE") : _tpsRM.GetString("VIEWBR_TXT_RWARNING");
                             // When controller settings are included, the extended-restore title is
                             // used instead of the normal warning title.
-                            restoreTitle = _restore_include_controller_setting_filter == RestoreIncludeControllerSettings.Default ? _tpsRM.GetString("VIEWBR_TXT_EXTENDED_RESTORE_RHWARNING") : _tpsRM.GetString("VIEWBR_TXT_RHWARNING");
+                            string restoreTitle = _restore_include_controller_setting_filter == RestoreIncludeControllerSettings.Default ? _tpsRM.GetString("VIEWBR_TXT_EXTENDED_RESTORE_RHWARNING") : _tpsRM.GetString("VIEWBR_TXT_RHWARNING");
 
                             // The confirmation is shown only if both resource strings resolve, so
                             // a missing resource means no prompt appears.
@@ -874,8 +864,6 @@ namespace DRAVEVIO.Robotics.Tps.Views
             string message = string.Empty;
             try
 			{
-				message = string.Empty;
-
 				if (me.DialogResult == DialogResult.Yes)
 				{
 					string path = _pathTextBox.Text;
@@ -1881,7 +1869,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
 				_createdAtTB.Font = TpsFont.Font13;
 				_createdAtTB.TextAlign = HorizontalAlignment.Left;
 				_createdAtTB.ReadOnly = true;
-				_createdAtTB.Size =  new Size( (int)(_pathTextBox.Size.Width+(20*Width)/100), _pathTextBox.Size.Height);		
+				_createdAtTB.Size =  new Size( _pathTextBox.Size.Width+(20*Width)/100, _pathTextBox.Size.Height);		
 				_createdAtTB.ScrollBars = ScrollBars.Vertical;
 				_createdAtTB.Multiline = true;
 				_createdAtTB.WordWrap = true;
@@ -2064,7 +2052,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
 					while (_dclFileSystem.DirectoryExists(path + uniqueName))
 					{
 						count++;
-						uniqueName = string.Format("{0}_{1}", name, count.ToString());
+						uniqueName = string.Format("{0}_{1}", name, count);
 					}
 				}
 				catch(GeneralException)
@@ -2271,12 +2259,10 @@ namespace DRAVEVIO.Robotics.Tps.Views
         {
             try
             {
-                int startIndex = 0;
-                int length = 1;
                 tmpBackupDir = backupPath;
                 // A name that starts with a space is rejected. An empty name makes Substring
                 // throw, and the general catch turns that into a generated exception.
-                if (_nameTextBox.Text.Substring(startIndex, length) == " ")
+                if (_nameTextBox.Text.Substring(0, 1) == " ")
                 {
                     GTPUMessageBox.Show(this, null, _tpsRM.GetString("VIEWBR_TXT_BACKUPINVALIDNAME"), _tpsRM.GetString("COMMON_TXT_WARNING"), MessageBoxIcon.Information, MessageBoxButtons.OK);
                     return;
@@ -2292,8 +2278,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                 // _OnBackupFinishedUpdate copies it to the USB folder after success.
                 if (backupPath.StartsWith("/USB"))
                 {
-                    string token = "ctrl:"+disk+"/temp{0}";
-                    tmpBackupDir = string.Format(token, "/USB_BACKUP/");
+                    tmpBackupDir = "ctrl:" + disk + "/temp/USB_BACKUP/";
                     orgBackupDir = backupPath;
                     backupFromUSB = true;
                     using (FileSystem fs = new FileSystem())
@@ -2469,7 +2454,6 @@ namespace DRAVEVIO.Robotics.Tps.Views
 				{
 					path2dir = string.Empty;
 				
-					bool bDirOK = false;
 					// backup and restore mode
 					// try to get path from CONFIG/MMC/BACKUP_DEFAULT
 
@@ -2478,7 +2462,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
 					{
 						path2dir = path;
 					}
-					else if (!bDirOK)
+					else
 					{
 						// no default path found
 						// try to use device:/backup
@@ -2881,7 +2865,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                 TacContainerContext cc;
 				// This needs _itafSite, which is set only by Install.
 				_itafSite.GetContainerContext(this,out cc);
-				((ITafTPDialogSite)_itafSite).OpenDialog(ref  cc, (Control)_prgView, out ds );
+				((ITafTPDialogSite)_itafSite).OpenDialog(ref  cc, _prgView, out ds );
 			}
 			catch(Exception ex)
             {
@@ -2899,7 +2883,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
 					object o;
 					TacContainerContext cc;
 					_itafSite.GetContainerContext(this,out cc);
-					((ITafTPDialogSite)_itafSite).CloseDialog(ref  cc, (Control)_prgView, out o);
+					((ITafTPDialogSite)_itafSite).CloseDialog(ref  cc, _prgView, out o);
 					_prgView.Dispose();
 					_prgView = null;
 				}
@@ -2987,7 +2971,6 @@ namespace DRAVEVIO.Robotics.Tps.Views
 		{
 			try
 			{
-                _pe = pe;
                 _drawHeading(pe);
 				_drawMessage(pe);
 				_drawMiscStrings(pe);
