@@ -125,7 +125,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
         private bool _bRemovableBackupCopied = false;
         private string _tempPath = null;
         private string _homePath = null;
-        private string TEMPBACKUP = string.Empty;
+        private string _tempBackupDir = string.Empty;
         private string disk = string.Empty;
 
         #endregion
@@ -157,7 +157,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                 // The temporary restore folder sits on the first FIXED storage device the
                 // controller reports. If there is none, disk stays empty and the path becomes
                 // "ctrl:/temp/TempBACKUP/".
-                TEMPBACKUP = "ctrl:" + disk + "/temp/TempBACKUP/";
+                _tempBackupDir = "ctrl:" + disk + "/temp/TempBACKUP/";
                 _GetUASInfo();
                 _CreateCmdBarAndCmdItems();
                 _CreatePictureButtons();
@@ -891,7 +891,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         }
                     }
                     // Only on WinCE is a backup from removable storage first copied into
-                    // TEMPBACKUP. On other platforms it is restored in place.
+                    // _tempBackupDir. On other platforms it is restored in place.
                     if (_removeableStorage && System.Environment.OSVersion.Platform == PlatformID.WinCE)
                     {
                         // _bRemovableBackupCopied stops the copy from running again when the
@@ -911,7 +911,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                                 // Any old temporary folder is removed first. A "directory not
                                 // empty" error is tolerated; every other file-system error is
                                 // rethrown.
-                                _dclFileSystem.RemoveDirectory(TEMPBACKUP);
+                                _dclFileSystem.RemoveDirectory(_tempBackupDir);
                                 _modeMgr.Mode = ModeManager.GuiModes.PrepareRestoreFromUSB;
                             }
                             catch (GeneralException gex)
@@ -928,10 +928,10 @@ namespace DRAVEVIO.Robotics.Tps.Views
                             // partial temporary folder in the catch below.
                             _bRemovableBackupCopied = true;
 
-                            _dclFileSystem.CreateDirectory(TEMPBACKUP);
+                            _dclFileSystem.CreateDirectory(_tempBackupDir);
                             try
                             {
-                                _dclFileSystem.CopyDirectory(path, TEMPBACKUP);
+                                _dclFileSystem.CopyDirectory(path, _tempBackupDir);
                             }
                             catch (Exception ex)
                             {
@@ -963,15 +963,15 @@ namespace DRAVEVIO.Robotics.Tps.Views
 
                         // Restore is given the temporary folder without its "ctrl:" prefix. The
                         // five characters removed are exactly "ctrl:".
-                        if (TEMPBACKUP.StartsWith("ctrl:"))
+                        if (_tempBackupDir.StartsWith("ctrl:"))
                         {
-                            TEMPBACKUP = TEMPBACKUP.Substring(5, TEMPBACKUP.Length - 5);
+                            _tempBackupDir = _tempBackupDir.Substring(5, _tempBackupDir.Length - 5);
                         }
 
                         // The first Restore call runs with bCheckOnly true and its last
                         // argument false. The second call below passes false and true. Both use
-                        // the copy in TEMPBACKUP, not the removable path.
-                        _dclController.Restore(bCheckOnly, TEMPBACKUP,
+                        // the copy in _tempBackupDir, not the removable path.
+                        _dclController.Restore(bCheckOnly, _tempBackupDir,
                                               _restore_include_filter,
                                                _restore_include_controller_setting_filter,
                                               _restore_ignore_filter, false);
@@ -989,7 +989,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
                         _bRemovableBackupCopied = false;
                         try
                         {
-                            _dclController.Restore(bCheckOnly, TEMPBACKUP,
+                            _dclController.Restore(bCheckOnly, _tempBackupDir,
                                                    _restore_include_filter,
                                                 _restore_include_controller_setting_filter,
                                                     _restore_ignore_filter, true);
@@ -1237,7 +1237,7 @@ namespace DRAVEVIO.Robotics.Tps.Views
             {
                 if (null != _dclFileSystem)
                 {
-                    _dclFileSystem.RemoveDirectory(TEMPBACKUP);
+                    _dclFileSystem.RemoveDirectory(_tempBackupDir);
                 }
             }
             catch (Exception ex)
